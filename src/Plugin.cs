@@ -91,6 +91,7 @@ public class Plugin : BasePlugin
             // The factory knows which competition the match is in; the composite only sees the texture slice.
             int factoryHooked = Hook(h, AccessTools.Method(typeof(MatchCharacterFactory), "CreateMatchCharacters"), "FactorySeen");
             int compositeHooked = Hook(h, AccessTools.Method(typeof(KitMaterials), "CompositeGenericKitToTextureArray"), "CompositePostfix");
+            Hook(h, AccessTools.Method(typeof(KitMaterials), "CompositeLicensedKitToTextureArray"), "LicensedPostfix");
             // Either hook alone would leave a half-working state, so both must attach or
             // everything is unpatched.
             if (factoryHooked == 0 || compositeHooked == 0)
