@@ -38,11 +38,11 @@ factory.DrawKits();
 var drawn = Enumerable.Range(0, factory.Characters.Count).Select(s => factory.Kits.GetPixels(s, 0)).ToArray();
 FrameLoop.Run(700);
 
-Console.WriteLine("slice  who          drawn: bottom  top      after 700 frames: bottom  top");
+Console.WriteLine("slice  who          drawn (bottom top)   after 700 frames (bottom top)");
 for (int s = 0; s < factory.Characters.Count; s++)
 {
     var after = factory.Kits.GetPixels(s, 0);
-    Console.WriteLine($"{s,-6} {factory.Characters[s].Who,-12} {Rows(drawn[s])}                {Rows(after)}");
+    Console.WriteLine($"{s,-6} {factory.Characters[s].Who,-12} {Rows(drawn[s]),-20} {Rows(after)}");
 }
 return 0;
 
