@@ -98,9 +98,7 @@ namespace FM.Graphics
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void CompositeLicensedKitToTextureArray(Texture2D kit, PlayerKitSetup setup, EntityKind kind, int layer, Texture2DArray target, int slice)
         {
-            for (int m = 0; m < target.mipmapCount; m++)
-                UnityEngine.Graphics.Scale(kit.Pixels[0][0], kit.width, kit.height, target.Pixels[slice][m],
-                    Texture.Side(target.width, m), Texture.Side(target.height, m));
+            UnityEngine.Graphics.ScaleOnto(kit, target, slice, target.mipmapCount);
         }
     }
 }

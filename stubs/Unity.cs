@@ -120,9 +120,7 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest)
         {
             if (!dest.created) throw new InvalidOperationException("render texture not created");
-            int levels = dest.useMipMap && dest.autoGenerateMips ? dest.mipmapCount : 1;
-            for (int m = 0; m < levels; m++)
-                Scale(source.Pixels[0][0], source.width, source.height, dest.Pixels[0][m], Texture.Side(dest.width, m), Texture.Side(dest.height, m));
+            ScaleOnto(source, dest, 0, dest.useMipMap && dest.autoGenerateMips ? dest.mipmapCount : 1);
         }
 
         /// Copies one level into a level of the same size.
@@ -134,12 +132,18 @@ namespace UnityEngine
             Array.Copy(from, to, to.Length);
         }
 
-        /// Nearest-pixel scaling from one level onto another.
-        internal static void Scale(Color[] from, int fw, int fh, Color[] to, int tw, int th)
+        /// Scales level 0 of source onto the first levels of one element of dest, to the nearest pixel.
+        internal static void ScaleOnto(Texture source, Texture dest, int element, int levels)
         {
-            for (int y = 0; y < th; y++)
-                for (int x = 0; x < tw; x++)
-                    to[y * tw + x] = from[y * fh / th * fw + x * fw / tw];
+            Color[] from = source.Pixels[0][0];
+            for (int m = 0; m < levels; m++)
+            {
+                int tw = Texture.Side(dest.width, m), th = Texture.Side(dest.height, m);
+                Color[] to = dest.Pixels[element][m];
+                for (int y = 0; y < th; y++)
+                    for (int x = 0; x < tw; x++)
+                        to[y * tw + x] = from[y * source.height / th * source.width + x * source.width / tw];
+            }
         }
     }
 
@@ -157,18 +161,21 @@ namespace UnityEngine
     /// LateUpdate, looked up by name.
     public static class FrameLoop
     {
-        static readonly List<MonoBehaviour> Components = new List<MonoBehaviour>();
+        static readonly List<(MonoBehaviour Component, MethodInfo LateUpdate)> Components = new List<(MonoBehaviour, MethodInfo)>();
 
-        internal static T Add<T>(T component) where T : MonoBehaviour { Components.Add(component); return component; }
+        internal static T Add<T>(T component) where T : MonoBehaviour
+        {
+            Components.Add((component, typeof(T).GetMethod("LateUpdate", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)));
+            return component;
+        }
 
         public static void Run(int frames = 1)
         {
             for (int i = 0; i < frames; i++)
             {
                 Time.frameCount++;
-                foreach (var c in Components.Where(c => c != null).ToList())
-                    c.GetType().GetMethod("LateUpdate", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                        ?.Invoke(c, null);
+                foreach (var (component, lateUpdate) in Components.Where(c => c.Component != null).ToList())
+                    lateUpdate?.Invoke(component, null);
             }
         }
     }
