@@ -583,25 +583,25 @@ static class Palette
         var env = f.m_environmentSetup;
         Color home = env.homeTeamKit.playerKit.shirtBackgroundColor;
         Color away = env.awayTeamKit.playerKit.shirtBackgroundColor;
-        Color difH = env.homeTeamKit.goalKeeperKit.shirtBackgroundColor;
-        Color difA = env.awayTeamKit.goalKeeperKit.shirtBackgroundColor;
+        Color homeKeeper = env.homeTeamKit.goalKeeperKit.shirtBackgroundColor;
+        Color awayKeeper = env.awayTeamKit.goalKeeperKit.shirtBackgroundColor;
 
-        (string N, float S) best = (null, -1f);   // fallback: the FURTHEST from both
+        (string Name, float Score) best = (null, -1f);   // fallback: the FURTHEST from both
         foreach (var (name, c) in list)
         {
-            float none = Math.Min(DeltaE(c, home), DeltaE(c, away));
-            float dif = Math.Min(DeltaE(c, difH), DeltaE(c, difA));
+            float shirts = Math.Min(DeltaE(c, home), DeltaE(c, away));
+            float keepers = Math.Min(DeltaE(c, homeKeeper), DeltaE(c, awayKeeper));
             // File order matters: the first colour at least ΔE 40 from both outfield shirts and 20
             // from both keepers wins outright.
-            if (none >= 40f && dif >= 20f) { why = $"first clear of both teams, ΔE {none:0}"; return name; }
+            if (shirts >= 40f && keepers >= 20f) { why = $"first clear of both teams, ΔE {shirts:0}"; return name; }
 
             // Keepers weigh a quarter. For example, ΔE 30 from the nearer shirt and 10 from the
             // nearer keeper scores 32.5.
-            float s = none + 0.25f * dif;
-            if (s > best.S) best = (name, s);
+            float s = shirts + 0.25f * keepers;
+            if (s > best.Score) best = (name, s);
         }
         why = "furthest from both teams";
-        return best.N;
+        return best.Name;
     }
 
     // CIE76 distance in Lab.
