@@ -203,14 +203,12 @@ static class Kits
             // The first official slice of a match is the referee, every later one an assistant.
             if (!SliceKind.TryGetValue(__4, out var kind))
             {
-                // An official's shirt matches the referee kit and neither team's shirt.
                 var env = f.m_environmentSetup;
-                Color shirtC = __1.shirtBackgroundColor;
                 // A slice counts as an official only if its shirt matches the referee kit and
                 // matches neither outfield shirt. Any other kit is left alone.
-                if (!(Near(shirtC, env.refereeKit.shirtBackgroundColor)
-                    && !Near(shirtC, env.homeTeamKit.playerKit.shirtBackgroundColor)
-                    && !Near(shirtC, env.awayTeamKit.playerKit.shirtBackgroundColor)))
+                if (!(Near(shirt, env.refereeKit.shirtBackgroundColor)
+                    && !Near(shirt, env.homeTeamKit.playerKit.shirtBackgroundColor)
+                    && !Near(shirt, env.awayTeamKit.playerKit.shirtBackgroundColor)))
                 { Count("player or keeper kit"); return; }   // not an official
 
                 // The first slice that passes the official test becomes the referee, and every
@@ -224,14 +222,14 @@ static class Kits
                 Count("official kit");
             }
 
-            string path = Plan(f, kind, __1.shirtBackgroundColor, __4);
+            string path = Plan(f, kind, shirt, __4);
             if (path == null) return;                       // keep the game's own kit
 
             Write(path, __3, __4);
             Plugin.Say($"{kind} in slice {__4} dressed in {Path.GetFileName(path)}.", false);
             Queue.Add(new Pending
             {
-                A = __3, Slice = __4, File = path, Frame = Time.frameCount,
+                Array = __3, Slice = __4, File = path, Frame = Time.frameCount,
             });
         }
         catch (Exception e) { Plugin.SayErr("Referee kit skipped, game's kit kept: " + e.Message); }
@@ -249,7 +247,7 @@ static class Kits
 
     sealed class Pending
     {
-        public Texture2DArray A;
+        public Texture2DArray Array;
         public int Slice;
         public string File;
         public int Frame;
@@ -283,7 +281,7 @@ static class Kits
             {
                 // A destroyed array compares equal to null. In that case the entry is finished
                 // rather than retried.
-                if (w.A != null) Write(w.File, w.A, w.Slice);
+                if (w.Array != null) Write(w.File, w.Array, w.Slice);
                 else w.Done = 3;                                        // array died: nothing to fight for
             }
             catch (Exception e) { Plugin.SayErr("Referee kit rewrite failed: " + e.Message); w.Done = 3; }
@@ -361,7 +359,7 @@ static class Kits
                 colour = pick;
                 // The why text is part of the key, so each competition logs once per kind of
                 // decision.
-                if (Logged.Add("palette " + comp.ToString() + why))
+                if (Logged.Add("palette " + comp + why))
                     Plugin.Say($"Competition {comp}: real colour {pick} chosen ({why}).", false);
             }
             string force = Plugin.ForceColour.Value?.Trim().ToLowerInvariant();
@@ -393,7 +391,7 @@ static class Kits
         {
             if (rules.TryGetValue(key, out string rule))
             {
-                string p = F(rule);
+                string p = FileNamed(rule);
                 if (p != null) return p;
             }
         }
@@ -402,8 +400,8 @@ static class Kits
         {
             // An assistant tries assistant_ files first and falls back to the referee file of the
             // same colour.
-            if (assistant) { string a = F("assistant_" + n + ".png"); if (a != null) return a; }
-            string r = F("referee_" + n + ".png");
+            if (assistant) { string a = FileNamed("assistant_" + n + ".png"); if (a != null) return a; }
+            string r = FileNamed("referee_" + n + ".png");
             if (r != null) return r;
         }
         foreach (string n in names)
@@ -413,9 +411,9 @@ static class Kits
             string legacy = files.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f).EndsWith("_" + n, StringComparison.OrdinalIgnoreCase));
             if (legacy != null) return legacy;
         }
-        return (assistant ? F("assistant_default.png") : null) ?? F("referee_default.png") ?? F("arbitre_default.png");
+        return (assistant ? FileNamed("assistant_default.png") : null) ?? FileNamed("referee_default.png") ?? FileNamed("arbitre_default.png");
 
-        string F(string n) => files.FirstOrDefault(f => string.Equals(Path.GetFileName(f), n, StringComparison.OrdinalIgnoreCase));
+        string FileNamed(string n) => files.FirstOrDefault(f => string.Equals(Path.GetFileName(f), n, StringComparison.OrdinalIgnoreCase));
     }
 
     /// The first sub-folder of a kit root whose name starts with this competition's id,
