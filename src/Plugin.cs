@@ -83,7 +83,7 @@ public class Plugin : BasePlugin
             "Testing only: always use this colour (e.g. black). Empty = pick the real colour that stands out "
             + "from both teams.");
 
-        if (!Enabled.Value) { Say("Disabled in config.", false); return; }
+        if (!Enabled.Value) { Say("Disabled in config."); return; }
 
         try
         {
@@ -101,23 +101,23 @@ public class Plugin : BasePlugin
                 return;
             }
             AddComponent<Ticker>();
-            Say("VelbeVel " + Version + " ready. Folder: " + Kits.Root(), false);
+            Say("VelbeVel " + Version + " ready. Folder: " + Kits.Root());
         }
         catch (Exception e) { SayErr("Could not start, game left untouched: " + e); }
     }
 
     static int Hook(Harmony h, System.Reflection.MethodBase target, string postfix)
     {
-        if (target == null) { Say("Not found in this game version: a kit method for " + postfix, false); return 0; }
+        if (target == null) { Say("Not found in this game version: a kit method for " + postfix); return 0; }
         try
         {
             // The postfix is looked up by name as a public static method on Kits, so renaming it
             // breaks the hook.
             h.Patch(target, postfix: new HarmonyMethod(typeof(Kits).GetMethod(postfix)));
-            Say("Hooked " + target.DeclaringType.Name + "." + target.Name, false);
+            Say("Hooked " + target.DeclaringType.Name + "." + target.Name);
             return 1;
         }
-        catch (Exception e) { Say("Could not hook " + target.Name + ": " + e.Message, false); return 0; }
+        catch (Exception e) { Say("Could not hook " + target.Name + ": " + e.Message); return 0; }
     }
 }
 
@@ -142,7 +142,7 @@ static class Kits
     {
         Seen.TryGetValue(what, out int n);
         Seen[what] = ++n;
-        if (n == 1) Plugin.Say("First " + what + " seen.", false);
+        if (n == 1) Plugin.Say("First " + what + " seen.");
     }
 
     // -- the match about to be built -------------------------------------
@@ -155,13 +155,13 @@ static class Kits
         _factory = f;
         SliceKind.Clear();                              // new match, new assignments
         Queue.Clear();
-        Plugin.Say($"New match: competition {f.m_competitionId}, match {f.m_matchId}.", false);
+        Plugin.Say($"New match: competition {f.m_competitionId}, match {f.m_matchId}.");
     }
 
     public static void FactorySeen(MatchCharacterFactory __instance, System.Reflection.MethodBase __originalMethod)
     {
         try { Count("factory call " + __originalMethod?.Name); UseFactory(__instance); }
-        catch (Exception e) { Plugin.Say("Match set-up hook: " + e.Message, true); }
+        catch (Exception e) { Plugin.SayErr("Match set-up hook: " + e.Message); }
     }
 
     static void Detail(string s)
@@ -169,7 +169,7 @@ static class Kits
         if (!Plugin.Verbose.Value) return;
         // Verbose detail is capped at 120 lines for the whole session, since the counter is never
         // reset.
-        if (_detail++ < 120) Plugin.Say(s, false);
+        if (_detail++ < 120) Plugin.Say(s);
     }
 
     /// A licensed kit being drawn: only counted and logged, never changed.
@@ -226,7 +226,7 @@ static class Kits
             if (path == null) return;                       // keep the game's own kit
 
             Write(path, __3, __4);
-            Plugin.Say($"{kind} in slice {__4} dressed in {Path.GetFileName(path)}.", false);
+            Plugin.Say($"{kind} in slice {__4} dressed in {Path.GetFileName(path)}.");
             Queue.Add(new Pending
             {
                 Array = __3, Slice = __4, File = path, Frame = Time.frameCount,
@@ -360,17 +360,17 @@ static class Kits
                 // The why text is part of the key, so each competition logs once per kind of
                 // decision.
                 if (Logged.Add("palette " + comp + why))
-                    Plugin.Say($"Competition {comp}: real colour {pick} chosen ({why}).", false);
+                    Plugin.Say($"Competition {comp}: real colour {pick} chosen ({why}).");
             }
             string force = Plugin.ForceColour.Value?.Trim().ToLowerInvariant();
-            if (!string.IsNullOrEmpty(force)) { colour = force; if (Logged.Add("forcecolour " + force)) Plugin.Say($"Colour forced to {force} (testing).", false); }
+            if (!string.IsNullOrEmpty(force)) { colour = force; if (Logged.Add("forcecolour " + force)) Plugin.Say($"Colour forced to {force} (testing)."); }
             file = Resolve(comp, colour, assistant, slice);
         }
 
         string what = $"{kind} slice {slice}, competition {comp} ({how}, game says {factory.m_competitionId}), shirt {colour} "
                     + $"({c.r:0.00},{c.g:0.00},{c.b:0.00}) -> {file ?? "game's own kit"}";
         // Without Verbose, each distinct plan line is logged once per session.
-        if (Plugin.Verbose.Value || Logged.Add(what)) Plugin.Say(what, false);
+        if (Plugin.Verbose.Value || Logged.Add(what)) Plugin.Say(what);
         return file;
     }
 
@@ -491,7 +491,7 @@ static class Kits
                 Graphics.CopyTexture(rt, 0, m, array, slice, m);
 
             if (Plugin.Verbose.Value)
-                Plugin.Say($"Wrote {Path.GetFileName(file)} into slice {slice} ({array.width}x{array.height}, {array.graphicsFormat}, {mips} mips).", false);
+                Plugin.Say($"Wrote {Path.GetFileName(file)} into slice {slice} ({array.width}x{array.height}, {array.graphicsFormat}, {mips} mips).");
         }
         finally
         {
