@@ -80,17 +80,17 @@ internal static class Png
             {
                 // Neighbours sit one pixel back, which is chans bytes at 8 bits. Bytes in the
                 // first pixel have no left neighbour and use 0.
-                int a = x < chans ? 0 : cur[x - chans];
+                int left = x < chans ? 0 : cur[x - chans];
                 int up = prev[x];
                 int upLeft = x < chans ? 0 : prev[x - chans];
                 // The byte cast wraps the sum modulo 256, as the filters require.
                 cur[x] = (byte)(f switch
                 {
                     0 => cur[x],
-                    1 => cur[x] + a,
+                    1 => cur[x] + left,
                     2 => cur[x] + up,
-                    3 => cur[x] + ((a + up) >> 1),
-                    4 => cur[x] + Paeth(a, up, upLeft),
+                    3 => cur[x] + ((left + up) >> 1),
+                    4 => cur[x] + Paeth(left, up, upLeft),
                     _ => throw new InvalidDataException("filter " + f),
                 });
             }
@@ -101,7 +101,7 @@ internal static class Png
             {
                 int o = (yOut * width + x) * 4;
                 int i = x * chans;
-                byte r, g, bl, a2 = 255;
+                byte r, g, bl, a = 255;
                 switch (colour)
                 {
                     case 0: r = g = bl = cur[i]; break;
@@ -111,12 +111,12 @@ internal static class Png
                         if (pi + 2 >= plte.Length) throw new InvalidDataException("palette index out of range");
                         r = plte[pi]; g = plte[pi + 1]; bl = plte[pi + 2];
                         // A tRNS shorter than the palette leaves the remaining entries opaque.
-                        if (trns != null && cur[i] < trns.Length) a2 = trns[cur[i]];
+                        if (trns != null && cur[i] < trns.Length) a = trns[cur[i]];
                         break;
-                    case 4: r = g = bl = cur[i]; a2 = cur[i + 1]; break;
-                    default: r = cur[i]; g = cur[i + 1]; bl = cur[i + 2]; a2 = cur[i + 3]; break;
+                    case 4: r = g = bl = cur[i]; a = cur[i + 1]; break;
+                    default: r = cur[i]; g = cur[i + 1]; bl = cur[i + 2]; a = cur[i + 3]; break;
                 }
-                rgba[o] = r; rgba[o + 1] = g; rgba[o + 2] = bl; rgba[o + 3] = a2;
+                rgba[o] = r; rgba[o + 1] = g; rgba[o + 2] = bl; rgba[o + 3] = a;
             }
             (prev, cur) = (cur, prev);
         }
