@@ -11,7 +11,7 @@ using static Tests.Game;
 
 namespace Tests;
 
-/// One test a job of shared/JOBS.md, through the plug-in as the loader joins it, then the rules
+/// One test a job, through the plug-in as the loader joins it, then the rules
 /// each job rests on. Every test uses competition folders of its own.
 [Collection("game")]
 public class JobTests
@@ -19,7 +19,7 @@ public class JobTests
     readonly Game g;
     public JobTests(Game game) => g = game;
 
-    // 1. Start in the game
+    // Start in the game
 
     [Fact]
     public void Load_keeps_the_previous_log_hooks_the_game_and_says_ready_with_the_folder()
@@ -30,7 +30,7 @@ public class JobTests
         Assert.Contains("VelbeVel 1.0.0 ready. Folder: " + g.Kits, g.Log);
     }
 
-    // 2. Dress the officials
+    // Dress the officials
 
     [Fact]
     public void Officials_wear_the_competitions_png_in_every_level_and_players_keep_their_kits()
@@ -81,7 +81,7 @@ public class JobTests
         Assert.DoesNotContain("rewrite failed", g.Log);
     }
 
-    // 3. Find the competition's folder
+    // Find the competition's folder
 
     [Fact]
     public void The_folder_is_found_by_an_id_in_the_list_before_the_underscore_else_the_game_kit_stays()
@@ -92,7 +92,7 @@ public class JobTests
         Assert.Equal("111111", Hex(Match(4), 4));
     }
 
-    // 4. Pick the file
+    // Pick the file
 
     [Fact]
     public void Rules_go_by_role_and_colour_then_slice_and_colour_then_role_then_slice()
@@ -114,7 +114,7 @@ public class JobTests
         Assert.Equal(new[] { "040404", "030303" }, new[] { 4, 5 }.Select(s => Hex(Match(1005, referee: "8000FF"), s)));
     }
 
-    // 5. Pick the colour
+    // Pick the colour
 
     [Fact]
     public void Shirts_are_named_by_brightness_then_saturation_then_hue()
@@ -142,7 +142,7 @@ public class JobTests
         Assert.Equal("furthest from both teams", why);
     }
 
-    // 6. Testing settings
+    // Testing settings
 
     [Fact]
     public void A_forced_competition_beats_the_games_and_the_fallback_serves_only_when_the_game_gives_none()
@@ -195,7 +195,7 @@ public class JobTests
         finally { Plugin.Verbose.Value = false; detail.SetValue(null, 0); }
     }
 
-    // 7. Read the designed PNGs
+    // Read the designed PNGs
 
     [Fact]
     public void A_palette_png_with_transparency_is_written_and_one_that_cant_be_read_keeps_the_game_kit()
@@ -254,7 +254,7 @@ public class JobTests
             Assert.Contains(error, Assert.Throws<InvalidDataException>(() => Png.Decode(png, false)).Message);
     }
 
-    // 8. Log licensed kits
+    // Log licensed kits
 
     [Fact]
     public void Licensed_kits_are_counted_logged_with_Verbose_and_left_as_drawn()
